@@ -61,7 +61,6 @@ namespace Microsoft.PointOfService
     }
 
     // marks a class as a service object that the host can find and create
-    [AttributeUsage(AttributeTargets.Class)]
     public class ServiceObjectAttribute : Attribute
     {
         public ServiceObjectAttribute(DeviceType deviceType, string name, string description, int majorVersion, int minorVersion)
