@@ -107,6 +107,7 @@ namespace VelneVia.PointOfService.PriteNor
             DeviceEnabled = false;
             this.Release();
             m_Device.CloseDevice();
+            base.Close();
         }
 
         public override string CheckHealthText
@@ -826,8 +827,11 @@ namespace VelneVia.PointOfService.PriteNor
 
                 try
                 {
-                    NativeMethods.WriteFile(m_PDHandle, data, len,
-                        ref ret, IntPtr.Zero);
+                    if (NativeMethods.WriteFile(m_PDHandle, data, len,
+                        ref ret, IntPtr.Zero) == 0)
+                    {
+                        throw new System.ComponentModel.Win32Exception();
+                    }
                 }
                 catch (System.Exception)
                 {

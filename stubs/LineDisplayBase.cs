@@ -82,7 +82,10 @@ namespace Microsoft.PointOfService.BaseServiceObjects
             open = true;
         }
 
-        public abstract void Close();
+        public virtual void Close()
+        {
+            open = false;
+        }
 
         public void Claim(int timeout)
         {

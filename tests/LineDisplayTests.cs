@@ -125,6 +125,11 @@ namespace VelneVia.PointOfService.PriteNor.Tests
                     Thread.Sleep(20);
                 }
                 string stty = Process.Start(new ProcessStartInfo("stty", "-a -F " + terminal) { RedirectStandardOutput = true }).StandardOutput.ReadToEnd();
+                // then the display is unplugged
+                close(master);
+                master = -1;
+                string health = display.CheckHealth(HealthCheckLevel.External);
+                PosControlException ex = Assert.Throws<PosControlException>(() => display.DisplayText("A"));
                 display.Close();
 
                 Assert.Equal(Start, received);
@@ -132,6 +137,8 @@ namespace VelneVia.PointOfService.PriteNor.Tests
                 Assert.Contains(" cs8 ", stty);
                 Assert.Contains("-parenb", stty);
                 Assert.Contains("-cstopb", stty);
+                Assert.Equal("Error when send command to linedisplay", health);
+                Assert.Equal(ErrorCode.NoExist, ex.ErrorCode);
             }
             finally
             {
@@ -271,6 +278,7 @@ namespace VelneVia.PointOfService.PriteNor.Tests
             display.DeviceEnabled = true;
             Assert.True(HeldOpen(lpt));
             display.Close();
+            Assert.Equal(ErrorCode.Closed, Assert.Throws<PosControlException>(() => display.CheckHealthText).ErrorCode);
             display.DeviceBrightness = 40;
 
             Assert.False(HeldOpen(lpt));
