@@ -19,7 +19,7 @@ namespace VelneVia.PointOfService.PriteNor
         private const Byte LCLD_SET_SCROLL = 0x07;
 
         private const Byte LCLD_SET_DISPLAY = 0x0A;
-        private const Byte LCLD_BIGHTNESS = 0x11;
+        private const Byte LCLD_BRIGHTNESS = 0x11;
         private const Byte LCLD_BACK_SPACE = 0x19;
         private const Byte LCLD_HORIZONTAL_TAB = 0x1D;
         private const Byte LCLD_LINE_FEED = 0x06;
@@ -376,7 +376,7 @@ namespace VelneVia.PointOfService.PriteNor
                         bits = 0x20;
                         break;
                 }
-                MeltemexCommandParam(LCLD_BIGHTNESS, bits);
+                MeltemexCommandParam(LCLD_BRIGHTNESS, bits);
             }
         }
 
