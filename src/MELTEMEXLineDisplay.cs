@@ -680,8 +680,8 @@ namespace VelneVia.PointOfService.PriteNor
                 // set dcb flags
                 SetDcbFlag(2, 0, ref dcb); // ctsflowcontrol
                 SetDcbFlag(3, 0, ref dcb); // dsrflowcontrol
-                SetDcbFlag(4, RTS_CONTROL_ENABLE, ref dcb); // dtrcontrol
-                SetDcbFlag(12, DTR_CONTROL_ENABLE, ref dcb);  // rtscontrol
+                SetDcbFlag(4, DTR_CONTROL_ENABLE, ref dcb); // dtrcontrol
+                SetDcbFlag(12, RTS_CONTROL_ENABLE, ref dcb);  // rtscontrol
 
                 Int32 ret = NativeMethods.SetCommState(
                     nHandle,
