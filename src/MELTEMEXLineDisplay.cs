@@ -132,8 +132,7 @@ namespace VelneVia.PointOfService.PriteNor
             }
             try
             {
-                byte cmdParam = 0;
-                this.MeltemexCommandParam(LCLD_DIGIT_SELECT, cmdParam);
+                this.MeltemexCommandParam(LCLD_DIGIT_SELECT, 0);
 
                 this.sendCommand(bDesc, temp.Length);
 
@@ -432,8 +431,7 @@ namespace VelneVia.PointOfService.PriteNor
 
             if (checkPath.IndexOf("USB") >= 0)
             {
-                string provideGuess = findExistedUsbPort();
-                return provideGuess;
+                return findExistedUsbPort();
             }
 
             // failed to identify proper port, so return empty string.
@@ -491,8 +489,7 @@ namespace VelneVia.PointOfService.PriteNor
                         //retrieve the port caption(description) 
                         if (caption.IndexOf(descriptionOfPort) >= 0)
                         {
-                            string descriptionOfPort2 = caption;
-                            return descriptionOfPort2;
+                            return caption;
                         }
                     }
                 }
@@ -669,13 +666,13 @@ namespace VelneVia.PointOfService.PriteNor
                 bool fSuccess = NativeMethods.GetCommState(nHandle, ref dcb);
                 if (!fSuccess)
                 {
-                    throw new Microsoft.PointOfService.PosControlException("Error when get serial port setting.", Microsoft.PointOfService.ErrorCode.NoExist); ;
+                    throw new Microsoft.PointOfService.PosControlException("Error when get serial port setting.", Microsoft.PointOfService.ErrorCode.NoExist);
                 }
 
                 dcb.BaudRate = CBR_9600;
-                dcb.Parity = (Byte)NOPARITY;
-                dcb.ByteSize = (Byte)8;
-                dcb.StopBits = (Byte)ONESTOPBIT;
+                dcb.Parity = NOPARITY;
+                dcb.ByteSize = 8;
+                dcb.StopBits = ONESTOPBIT;
 
                 // set dcb flags
                 SetDcbFlag(2, 0, ref dcb); // ctsflowcontrol
@@ -716,15 +713,15 @@ namespace VelneVia.PointOfService.PriteNor
                 UInt32 mask;
                 if ((whichFlag == 4) || (whichFlag == 12))
                 {
-                    mask = (UInt32)(0x3);
+                    mask = 0x3;
                 }
                 else if (whichFlag == 15)
                 {
-                    mask = (UInt32)(0x1ffff);
+                    mask = 0x1ffff;
                 }
                 else
                 {
-                    mask = (UInt32)(0x1);
+                    mask = 0x1;
                 }
 
                 dcb.Flags = (dcb.Flags & (~(mask << whichFlag)));
@@ -785,7 +782,7 @@ namespace VelneVia.PointOfService.PriteNor
                     {
                         if (1 != NativeMethods.SetSerialPortSetting(this.m_PDHandle, 9600))
                         {
-                            throw new Microsoft.PointOfService.PosControlException("Error when setup serial port setting.", Microsoft.PointOfService.ErrorCode.NoExist); ;
+                            throw new Microsoft.PointOfService.PosControlException("Error when setup serial port setting.", Microsoft.PointOfService.ErrorCode.NoExist);
                         }
                     }
 
