@@ -780,7 +780,7 @@ namespace VelneVia.PointOfService.PriteNor
                     tmpDevicePath = tmpDevicePath.ToUpper();
                     if (tmpDevicePath.IndexOf("COM") >= 0)
                     {
-                        if (1 != NativeMethods.SetSerialPortSetting(this.m_PDHandle, 9600))
+                        if (1 != NativeMethods.SetSerialPortSetting(this.m_PDHandle, NativeMethods.CBR_9600))
                         {
                             throw new Microsoft.PointOfService.PosControlException("Error when setup serial port setting.", Microsoft.PointOfService.ErrorCode.NoExist);
                         }
@@ -799,7 +799,7 @@ namespace VelneVia.PointOfService.PriteNor
 
             public int SetSerialPortSetting()
             {
-                return NativeMethods.SetSerialPortSetting(m_PDHandle, 9600);
+                return NativeMethods.SetSerialPortSetting(m_PDHandle, NativeMethods.CBR_9600);
             }
 
             public int CloseDevice()
