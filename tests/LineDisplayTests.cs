@@ -124,7 +124,10 @@ namespace VelneVia.PointOfService.PriteNor.Tests
                     idle = n > 0 ? 0 : idle + 1;
                     Thread.Sleep(20);
                 }
-                string stty = Process.Start(new ProcessStartInfo("stty", "-a -F " + terminal) { RedirectStandardOutput = true }).StandardOutput.ReadToEnd();
+                Process sttyRun = Process.Start(new ProcessStartInfo("stty", "-a -F " + terminal) { RedirectStandardOutput = true });
+                string stty = sttyRun.StandardOutput.ReadToEnd();
+                // stty holds a copy of the master until it ends
+                sttyRun.WaitForExit();
                 // then the display is unplugged
                 close(master);
                 master = -1;
